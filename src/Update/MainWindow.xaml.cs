@@ -18,7 +18,7 @@ namespace Update
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            Session.Log("Update window is loaded");
+            Console.WriteLine("Update window is loaded");
         }
 
         private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -145,7 +145,7 @@ namespace Update
                     }
                     catch (Exception ex)
                     {
-                        Session.Log("Ошибка загрузки файла: " + ex.Message);
+                        MessageLog.AddError("Ошибка загрузки файла: " + ex.Message);
                     }
                 }
 
@@ -190,9 +190,9 @@ namespace Update
 
                 SetProgress(100);
                 SetStatus("Обновление завершено");
-                if (!string.IsNullOrEmpty(Session.GetErrors()))
+                if (!string.IsNullOrEmpty(MessageLog.BuildSummary()))
                 {
-                    WinMessageBox.Show(Session.GetErrors(), "Ошибки обновления");
+                    WinMessageBox.Show(MessageLog.BuildSummary(), "Ошибки обновления");
                 }
                 else
                 {
@@ -202,8 +202,8 @@ namespace Update
             }
             catch (Exception ex)
             {
-                Session.Log("Ошибка обновления: " + ex.Message);
-                WinMessageBox.Show(Session.GetErrors(), "Ошибка");
+                MessageLog.AddError("Ошибка обновления: " + ex.Message);
+                WinMessageBox.Show(MessageLog.BuildSummary(), "Ошибка");
             }
         }
     }
