@@ -19,6 +19,12 @@ namespace Update
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             Console.WriteLine("Update window is loaded");
+            if (File.Exists("_DoNotShowNews_"))
+            {
+                cbNotShow.IsChecked = true;
+                borderNews.Visibility = Visibility.Collapsed;
+            }
+            Task.Run(() => DownloadAndInstallAsync());
         }
 
         private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -54,6 +60,8 @@ namespace Update
 
         private void BtnSetPath_Click(object sender, RoutedEventArgs e)
         {
+            Settings.SaveWorkingDirectory(txtFolderName.Text);
+            CloseSettings();
         }
 
         private void BtnRun_Click(object sender, RoutedEventArgs e)
