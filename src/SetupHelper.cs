@@ -37,10 +37,10 @@ internal static class SetupHelper
         {
             bool isInstalled = false;
 
-            // 只检查常见的注册表位置（主要的.NET Framework 4.x位置）
+            // 只检查常见的注册表位置（主要的.NET Framework 4.x位置），4.8的Release值不小于528040
             using (Microsoft.Win32.RegistryKey key0 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
             {
-                isInstalled = key0 != null;
+                isInstalled = key0 != null && key0.GetValue(@"Release") is int release && release >= 528040;
             }
 
             // 如果没有找到，检查另一个常见位置
@@ -48,7 +48,7 @@ internal static class SetupHelper
             {
                 using (Microsoft.Win32.RegistryKey key0 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Client"))
                 {
-                    isInstalled = key0 != null;
+                    isInstalled = key0 != null && key0.GetValue(@"Release") is int release && release >= 528040;
                 }
             }
 
@@ -189,7 +189,7 @@ internal static class SetupHelper
         {
             // 构建源文件路径和目标文件路径
             string sourceFile = System.IO.Path.Combine(AppState.bkn, @"3.exe");
-            string fileName = @"Uninstall.exe";
+            string fileName = @"Uninstall.lnk";
             string desktopTargetFile = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop), fileName);
             
             // 创建桌面快捷方式
@@ -269,8 +269,6 @@ internal static class SetupHelper
     /// </summary>
     internal static string ReplacePlaceholders(string text)
     {
-        Random rnd = new Random();
-
         text = text.Replace(@"{ProductName}", AppState.bkq);
 
         if(AppState.bks != null)
@@ -278,7 +276,7 @@ internal static class SetupHelper
             text = text.Replace(@"{Vison}", AppState.bks.Vison);
         }
 
-        text = text.Replace(@"{NewGuid}", rnd.Next().ToString());
+        text = text.Replace(@"{NewGuid}", Guid.NewGuid().ToString());
 
         return text;
     }
