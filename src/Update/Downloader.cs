@@ -12,7 +12,7 @@ namespace Update
     internal static class Downloader
     {
         /// <summary>
-        /// Загружает файл, если его нет или его MD5 не совпадает с hash
+        /// Загружает файл, если его нет или его MD5 не совпадает с hash, и проверяет MD5 загруженного
         /// </summary>
         internal static async Task DownloadFileAsync(string url, string path, string hash)
         {
@@ -26,6 +26,10 @@ namespace Update
             using (var client = new WebClient())
             {
                 await client.DownloadFileTaskAsync(url, target);
+            }
+            if (!string.Equals(Md5(target), hash, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidDataException("MD5 файла " + path + " не совпадает с " + hash);
             }
         }
 

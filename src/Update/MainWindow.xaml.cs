@@ -69,7 +69,7 @@ namespace Update
             try
             {
                 if (cbNotShow.IsChecked == true)
-                    System.IO.File.Create("_DoNotShowNews_");
+                    System.IO.File.Create("_DoNotShowNews_").Dispose();
                 else
                     System.IO.File.Delete("_DoNotShowNews_");
 
@@ -77,8 +77,9 @@ namespace Update
                 System.Diagnostics.Process.Start(Settings.CurrentCMD);
                 this.Close();
             }
-            catch
+            catch (Exception ex)
             {
+                WinMessageBox.Show(ex.Message, "Ошибка");
                 Environment.Exit(0);
             }
         }
@@ -157,6 +158,12 @@ namespace Update
                     }
                 }
 
+                if (MessageLog.GetErrors().Count > 0)
+                {
+                    WinMessageBox.Show(MessageLog.BuildSummary(), "Ошибка");
+                    return;
+                }
+
                 WinMessageBox.FinishDownload();
                 SetProgress(75);
                 Installer.Prepare();
@@ -178,7 +185,7 @@ namespace Update
                 if (!OfficeRuntime.IsInstalled())
                 {
                     Console.WriteLine(Settings.Info.VSTO);
-                    Downloader.DownloadFileAsync(Settings.Info.VSTO, "vsto_setup.exe", "VSTO_INSTALLER_HASH").Wait();
+                    await Downloader.DownloadFileAsync(Settings.Info.VSTO, "vsto_setup.exe", Settings.Info.VSTOHash);
                     using (var process = Process.Start(new ProcessStartInfo
                     {
                         FileName = Path.Combine(Settings.workingDirectory, "vsto_setup.exe"),

@@ -96,6 +96,11 @@ namespace Update
         public string VSTO;
 
         /// <summary>
+        /// MD5 установщика среды VSTO
+        /// </summary>
+        public string VSTOHash;
+
+        /// <summary>
         /// Файл в папке загрузки, который открывается после установки
         /// </summary>
         public string Cmd;

@@ -38,8 +38,8 @@ namespace Update.Tests
                 using (var server = new FileServer(served))
                 {
                     File.WriteAllText(Path.Combine(work, "update.xml"), "<UpdateInfo><Files>" +
-                        "<FileItem><Url>" + server.Url + "Addin.dll</Url><Path>Addin.dll</Path><Hash>0</Hash></FileItem>" +
-                        "<FileItem><Url>" + server.Url + "UpdateTestAddin.vsto</Url><Path>UpdateTestAddin.vsto</Path><Hash>0</Hash></FileItem>" +
+                        "<FileItem><Url>" + server.Url + "Addin.dll</Url><Path>Addin.dll</Path><Hash>22AF645D1859CB5CA6DA0C484F1F37EA</Hash></FileItem>" +
+                        "<FileItem><Url>" + server.Url + "UpdateTestAddin.vsto</Url><Path>UpdateTestAddin.vsto</Path><Hash>7F5CB74AF5D7F4B82200738FDBDC5A45</Hash></FileItem>" +
                         "</Files></UpdateInfo>");
                     Settings.Load(Config(work, current));
                     foreach (FileItem file in Settings.Info.Files)
@@ -68,16 +68,19 @@ namespace Update.Tests
         }
 
         [Fact]
-        public async Task DownloaderSkipsUnchangedFileAndThrowsOnMissingOne()
+        public async Task DownloaderSkipsUnchangedFileAndThrowsOnMissingOrChangedOne()
         {
             Settings.workingDirectory = temp;
             File.WriteAllText(Path.Combine(temp, "same.txt"), "abc");
             // Port 1 is closed: a fetch would throw.
             await Downloader.DownloadFileAsync("http://127.0.0.1:1/same.txt", "same.txt", "900150983CD24FB0D6963F7D28E17F72");
 
-            using (var server = new FileServer(Folder("served")))
+            var served = Folder("served");
+            File.WriteAllText(Path.Combine(served, "changed.txt"), "abd");
+            using (var server = new FileServer(served))
             {
                 await Assert.ThrowsAsync<WebException>(() => Downloader.DownloadFileAsync(server.Url + "missing.txt", "missing.txt", "0"));
+                await Assert.ThrowsAsync<InvalidDataException>(() => Downloader.DownloadFileAsync(server.Url + "changed.txt", "changed.txt", "900150983CD24FB0D6963F7D28E17F72"));
             }
         }
 
