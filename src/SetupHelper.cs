@@ -38,17 +38,17 @@ internal static class SetupHelper
             bool isInstalled = false;
 
             // 只检查常见的注册表位置（主要的.NET Framework 4.x位置），4.8的Release值不小于528040
-            using (Microsoft.Win32.RegistryKey key0 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
             {
-                isInstalled = key0 != null && key0.GetValue(@"Release") is int release && release >= 528040;
+                isInstalled = key != null && key.GetValue(@"Release") is int release && release >= 528040;
             }
 
             // 如果没有找到，检查另一个常见位置
             if (!isInstalled)
             {
-                using (Microsoft.Win32.RegistryKey key0 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Client"))
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Client"))
                 {
-                    isInstalled = key0 != null && key0.GetValue(@"Release") is int release && release >= 528040;
+                    isInstalled = key != null && key.GetValue(@"Release") is int release && release >= 528040;
                 }
             }
 
@@ -68,11 +68,11 @@ internal static class SetupHelper
         try
         {
             // 构建.NET Framework 4.8安装程序路径
-            string dotNetInstallerPath = System.IO.Path.Combine(AppState.bkn, @"ndp48-web.exe");
+            string dotNetInstallerPath = System.IO.Path.Combine(AppState.StartupPath, @"ndp48-web.exe");
 
             if (!System.IO.File.Exists(dotNetInstallerPath))
             {
-                AntdUI.Modal.open(AppState.bkt, @"缺少 .NET 4.8 环境", @"当前程序缺少 .NET Framework 4.8 环境，无法继续运行，请联系技术支持！");
+                AntdUI.Modal.open(AppState.MainForm, @"缺少 .NET 4.8 环境", @"当前程序缺少 .NET Framework 4.8 环境，无法继续运行，请联系技术支持！");
                 return false;
             }
 
@@ -156,7 +156,7 @@ internal static class SetupHelper
     /// </summary>
     internal static void OpenInstallFolder()
     {
-        System.Diagnostics.Process.Start("update.exe", AppState.bkn + @"\1.exe /quiet /norestart");
+        System.Diagnostics.Process.Start("update.exe", AppState.StartupPath + @"\1.exe /quiet /norestart");
     }
 
     /// <summary>
@@ -188,7 +188,7 @@ internal static class SetupHelper
         try
         {
             // 构建源文件路径和目标文件路径
-            string sourceFile = System.IO.Path.Combine(AppState.bkn, @"3.exe");
+            string sourceFile = System.IO.Path.Combine(AppState.StartupPath, @"3.exe");
             string fileName = @"Uninstall.lnk";
             string desktopTargetFile = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop), fileName);
             
@@ -269,11 +269,11 @@ internal static class SetupHelper
     /// </summary>
     internal static string ReplacePlaceholders(string text)
     {
-        text = text.Replace(@"{ProductName}", AppState.bkq);
+        text = text.Replace(@"{ProductName}", AppState.ProductName);
 
-        if(AppState.bks != null)
+        if(AppState.VersionInfo != null)
         {
-            text = text.Replace(@"{Vison}", AppState.bks.Vison);
+            text = text.Replace(@"{Vison}", AppState.VersionInfo.Vison);
         }
 
         text = text.Replace(@"{NewGuid}", Guid.NewGuid().ToString());
