@@ -154,7 +154,7 @@ internal static class SetupHelper
     /// <summary>
     /// 自动完成安装
     /// </summary>
-    internal static void OpenInstallFolder()
+    internal static void StartSilentInstall()
     {
         System.Diagnostics.Process.Start("update.exe", AppState.StartupPath + @"\1.exe /quiet /norestart");
     }
@@ -162,7 +162,7 @@ internal static class SetupHelper
     /// <summary>
     /// 从注册表读取安装路径并启动静默安装
     /// </summary>
-    internal static void OpenRegisteredFolder()
+    internal static void StartRegisteredSilentInstall()
     {
         try
         {
